@@ -1090,8 +1090,8 @@ internal sealed class LauncherForm : Form
     // A web-supplied path must stay inside the chosen folder.
     static string FullPath(string dir, string rel)
     {
-        string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
-        string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
+        string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
         if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Bad path in the update list: " + rel);
         return full;

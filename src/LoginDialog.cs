@@ -36,6 +36,9 @@ sealed class LoginDialog : Form
     /// </summary>
     static int S(float v) { return Program.S(v); }
 
+    // The account-only sign-in.
+    public LoginDialog() : this(null) { }
+
     public LoginDialog(Game g)
     {
         game = g;
