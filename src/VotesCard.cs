@@ -47,7 +47,7 @@ internal sealed class VotesCard : Canvas
         Cursor = Cursors.Hand;
         MouseEnter += delegate { hover = true; Invalidate(); };
         MouseLeave += delegate { hover = false; Invalidate(); };
-        Click += delegate { Program.Open("https://www.launcher-site.example/account.html#rewards"); };
+        Click += delegate { Program.Open("https://www.game-site.example/account.html#rewards"); };
     }
 
     /// <summary>Compact relative time for a UTC timestamp.</summary>
@@ -162,7 +162,7 @@ internal sealed class VotesCard : Canvas
                         new Rectangle(padX + x + Program.S(6), rowY + Program.S(2),
                             nameMax - x - Program.S(6), rowH),
                         Theme.Muted, TextFormatFlags.NoPadding | TextFormatFlags.SingleLine
-                        | TextFormatFlags.EndEllipsis);
+                        | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 // Rows have a fixed height and never wrap.
                 rowY += rowH;
             }
