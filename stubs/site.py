@@ -11,6 +11,8 @@ FILES = os.path.join(HERE, "out", "files")
 with open(os.path.join(HERE, "site.json"), encoding="utf-8") as f:
     DATA = json.load(f)
 KEYS = {}  # login key -> account name
+INVALID = {"keyInvalid": True, "error": "Your sign-in has ended. Sign in again."}
+MAX_BODY = 65536
 LOCK = threading.Lock()
 
 
@@ -85,7 +87,7 @@ def auth(path, body):
         if "key" in body:
             a = by_key(body)
             if not a:
-                return 200, {"keyInvalid": True}
+                return 200, INVALID
         else:
             a = by_password(body)
             if not a:
@@ -99,7 +101,7 @@ def auth(path, body):
     if path == "launcher-character":
         a = by_key(body)
         if not a:
-            return 200, {"keyInvalid": True}
+            return 200, INVALID
         if world not in DATA["status"]:
             return 400, {"error": "Unknown world."}
         return 200, {"character": a["characters"].get(world)}
@@ -126,8 +128,12 @@ class Site(BaseHTTPRequestHandler):
 
     def do_POST(self):
         path = urlsplit(self.path).path
+        size = int(self.headers.get("Content-Length") or 0)
+        raw = self.rfile.read(size)
+        if size > MAX_BODY:  # answered like a web server in front of the site: a plain HTML page
+            return self.send(413, "<html><body><h1>413 Request Entity Too Large</h1></body></html>", "text/html")
         try:
-            body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+            body = json.loads(raw or b"{}")
         except ValueError:
             return self.send(400, {"error": "Bad request."})
         if not path.startswith("/api/auth/") or not isinstance(body, dict):
