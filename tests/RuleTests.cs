@@ -31,8 +31,7 @@ public class RuleTests
     static List<ManifestEntry> Parse(string text, out string version)
     {
         object[] args = { text, null };
-        List<ManifestEntry> list = (List<ManifestEntry>)typeof(LauncherForm).GetMethod("ParseManifest",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+        List<ManifestEntry> list = (List<ManifestEntry>)Help.Call(typeof(LauncherForm), "ParseManifest", args);
         version = (string)args[1];
         return list;
     }
@@ -50,10 +49,9 @@ public class RuleTests
         Assert.Equal(9, list[1].Size);
         Assert.Equal("My Game/a b.txt", list[1].Path);
 
-        Exception bad = Assert.ThrowsAny<Exception>(() => Parse("#version 1\nCBF43926 9\n", out version));
-        Assert.IsType<InvalidDataException>(bad.InnerException);
-        Exception empty = Assert.ThrowsAny<Exception>(() => Parse("#version 1\n#keep a\n", out version));
-        Assert.Equal("The update list is empty.", empty.InnerException.Message);
+        Assert.Throws<InvalidDataException>(() => Parse("#version 1\nCBF43926 9\n", out version));
+        Exception empty = Assert.Throws<InvalidDataException>(() => Parse("#version 1\n#keep a\n", out version));
+        Assert.Equal("The update list is empty.", empty.Message);
     }
 
     [Fact]
