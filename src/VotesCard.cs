@@ -47,7 +47,7 @@ internal sealed class VotesCard : Canvas
         Cursor = Cursors.Hand;
         MouseEnter += delegate { hover = true; Invalidate(); };
         MouseLeave += delegate { hover = false; Invalidate(); };
-        Click += delegate { Program.Open("https://www.game-site.example/account.html#rewards"); };
+        Click += delegate { Program.Open("https://www.launcher-site.example/account.html#rewards"); };
     }
 
     /// <summary>Compact relative time for a UTC timestamp.</summary>

@@ -73,7 +73,7 @@ public class JobTests
         Assert.True(card.Rows[1].Gm);
         Func<string> opened = Help.Opened();
         Help.Call(card, "OnClick", EventArgs.Empty);
-        Help.Until(() => opened().Contains("https://www.game-site.example/account.html#rewards"));
+        Help.Until(() => opened().Contains("https://www.launcher-site.example/account.html#rewards"));
     }
 
     [Fact]
