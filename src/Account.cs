@@ -205,11 +205,11 @@ static class Account
         // 20000 milliseconds, that is 20 seconds.
         req.Timeout = 20000;
         req.ContentLength = bytes.Length;
-        using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
 
         string text;
         try
         {
+            using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
             using (var resp = (HttpWebResponse)req.GetResponse())
             using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 text = r.ReadToEnd();

@@ -281,11 +281,11 @@ sealed class LoginDialog : Form
         req.Headers["Origin"] = "https://www.game-site.example/".TrimEnd('/');
         req.Timeout = 20000;
         req.ContentLength = bytes.Length;
-        using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
 
         string text;
         try
         {
+            using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
             using (var resp = (HttpWebResponse)req.GetResponse())
             using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
             {
