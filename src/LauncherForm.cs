@@ -513,6 +513,7 @@ internal sealed class LauncherForm : Form
             Ui(delegate()
             {
                 if (ticket == charTicket) charLoading = null;
+                if (key != Account.Key) return; // signed out or changed account meanwhile
                 if (rejected) { Account.Clear(); chars.Clear(); LayoutAccount(); }
                 // A failure leaves nothing cached so the next switch retries it.
                 else if (!failed) chars[g.Key] = info;
@@ -733,7 +734,7 @@ internal sealed class LauncherForm : Form
         File.Move(self, self + ".old");
         File.Move(found, self);
         Process.Start(new ProcessStartInfo(self, "/updated /select:" + game.Key) { WorkingDirectory = Program.Home });
-        Ui(delegate { closing = true; Close(); });
+        Ui(delegate { busy = false; closing = true; Close(); });
         return true;
     }
 
