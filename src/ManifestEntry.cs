@@ -1,9 +1,6 @@
 /*
  * Holds one manifest record as four public fields: checksum, size, relative path and keep flag.
  */
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 
 /// <summary>One manifest line: crc + size + relative path, plus a keep flag.</summary>
 internal sealed class ManifestEntry
