@@ -35,7 +35,7 @@ static class Crest
             // Wrap-around edges: a darker shade of the gold seen on the A, so the
             // shield reads as one mark instead of two different golds.
             using (var fill = new SolidBrush(Color.FromArgb(44, 35, 112)))
-            using (var edge = new Pen(Color.FromArgb(255, 154, 46), 3.5f * s))
+            using (var edge = new Pen(Theme.Orange, 3.5f * s))
             {
                 path.AddLine(p(32, 3), p(56, 13));
                 path.AddLine(p(56, 13), p(56, 31));
@@ -50,7 +50,7 @@ static class Crest
         }
 
         using (var mark = new GraphicsPath(FillMode.Alternate))
-        using (var gold = new SolidBrush(Color.FromArgb(255, 192, 74)))
+        using (var gold = new SolidBrush(Theme.Gold))
         {
             // The A: an outline with two pointed feet, with the inner triangle
             // cut out again.
