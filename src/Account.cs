@@ -201,7 +201,7 @@ static class Account
         req.ContentType = "application/json";
         req.UserAgent = "ZallaRio/2.0";
         req.Referer = "https://www.game-site.example/";
-        req.Headers["Origin"] = "https://www.game-site.example/".TrimEnd('/');
+        req.Headers["Origin"] = "https://www.game-site.example";
         // 20000 milliseconds, that is 20 seconds.
         req.Timeout = 20000;
         req.ContentLength = bytes.Length;

@@ -278,7 +278,7 @@ sealed class LoginDialog : Form
         req.ContentType = "application/json";
         req.UserAgent = "ZallaRio/2.0";
         req.Referer = "https://www.game-site.example/";
-        req.Headers["Origin"] = "https://www.game-site.example/".TrimEnd('/');
+        req.Headers["Origin"] = "https://www.game-site.example";
         req.Timeout = 20000;
         req.ContentLength = bytes.Length;
 
