@@ -158,8 +158,7 @@ internal sealed class LauncherForm : Form
         {
             RailTab t = new RailTab(g.Key) { Beta = g.Beta };
             t.SetBounds(0, y, S(RAIL), S(68));
-            Game captured = g;
-            t.Click += delegate { if (!busy) SelectGame(captured); };
+            t.Click += delegate { if (!busy) SelectGame(g); };
             tabs[g] = t;
             rail.Controls.Add(t);
             y += S(76);
@@ -352,8 +351,7 @@ internal sealed class LauncherForm : Form
             using (SolidBrush h = new SolidBrush(Color.FromArgb(140, 0, 0, 0)))
             using (SolidBrush o = new SolidBrush(Theme.Orange))
             {
-                SizeF gap = g.MeasureString("DraraLio", big, PointF.Empty, StringFormat.GenericTypographic);
-                float hw = gap.Width;
+                float hw = g.MeasureString("DraraLio", big, PointF.Empty, StringFormat.GenericTypographic).Width;
                 g.DrawString("DraraLio" + rest, big, h, left + S(2), y + S(2), StringFormat.GenericTypographic);
                 g.DrawString("DraraLio", big, Brushes.White, left, y, StringFormat.GenericTypographic);
                 g.DrawString(rest, big, o, left + hw, y, StringFormat.GenericTypographic);
@@ -717,7 +715,6 @@ internal sealed class LauncherForm : Form
     {
         if (!string.Equals(self, Program.HomeExe, StringComparison.OrdinalIgnoreCase)) return false;
 
-        string found = null;
         string text = Program.Get("https://www.game-site.example/files/launcher/manifest.txt?t=" + DateTime.UtcNow.Ticks);
 
         string v; ManifestEntry me = null;
@@ -727,12 +724,12 @@ internal sealed class LauncherForm : Form
         if (new FileInfo(self).Length == me.Size && Crc32.OfFile(self) == me.Crc) return false;
 
         Status(game, "Updating the launcher...", v ?? "");
-        found = self + ".part";
-        DownloadTo("https://www.game-site.example/files/launcher/", me, found, got => Progress(game, (double)got / Math.Max(1L, me.Size)));
+        string part = self + ".part";
+        DownloadTo("https://www.game-site.example/files/launcher/", me, part, got => Progress(game, (double)got / Math.Max(1L, me.Size)));
 
         if (File.Exists(self + ".old")) File.Delete(self + ".old");
         File.Move(self, self + ".old");
-        File.Move(found, self);
+        File.Move(part, self);
         Process.Start(new ProcessStartInfo(self, "/updated /select:" + game.Key) { WorkingDirectory = Program.Home });
         Ui(delegate { busy = false; closing = true; Close(); });
         return true;
