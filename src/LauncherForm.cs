@@ -383,7 +383,7 @@ internal sealed class LauncherForm : Form
             RectangleF pill = new RectangleF(left, y, ts.Width + S(46), S(32));
             using (GraphicsPath gp = Theme.Round(pill, pill.Height / 2))
             {
-                using (SolidBrush g2 = new SolidBrush(Color.FromArgb(170, Theme.Black))) g.FillPath(g2, gp);
+                using (SolidBrush bg = new SolidBrush(Color.FromArgb(170, Theme.Black))) g.FillPath(bg, gp);
                 using (Pen pn = new Pen(Color.FromArgb(70, 255, 255, 255))) g.DrawPath(pn, gp);
             }
             Color dot = on == null ? Theme.Dim : (on.Value ? Theme.Green : Theme.Red);
@@ -535,13 +535,13 @@ internal sealed class LauncherForm : Form
 
         StyleLink(allNews, "All news  ›");
         allNews.TextAlign = ContentAlignment.TopRight;
-        int rightHalf = 309;
-        allNews.SetBounds(S(28 + rightHalf * 2 + 14 - 150), S(14), S(150), S(20));
+        int cardW = 309;
+        allNews.SetBounds(S(28 + cardW * 2 + 14 - 150), S(14), S(150), S(20));
         allNews.LinkClicked += delegate { Program.Open("https://www.game-site.example/news.html"); };
 
-        newsPanel.SetBounds(S(28), S(40), S(rightHalf * 2 + 14), newsArea.Height - S(52));
-        votesCard.SetBounds(S(28 + rightHalf * 2 + 28), S(40),
-            S(W - RAIL - 56) - S(rightHalf * 2 + 28), newsArea.Height - S(52));
+        newsPanel.SetBounds(S(28), S(40), S(cardW * 2 + 14), newsArea.Height - S(52));
+        votesCard.SetBounds(S(28 + cardW * 2 + 28), S(40),
+            S(W - RAIL - 56) - S(cardW * 2 + 28), newsArea.Height - S(52));
         newsPanel.BackColor = Theme.Ink;
         newsPanel.Controls.Add(new Label { Text = "Loading news...", ForeColor = Theme.Dim, AutoSize = true, Location = new Point(0, S(4)) });
 
