@@ -79,13 +79,12 @@ internal sealed class VotesCard : Canvas
         // their width.
         int right = Width - Program.S(14);
         using (Font capB = Theme.F(7.5f, FontStyle.Bold))
+        {
             TextRenderer.DrawText(g, "RECENTLY VOTED", capB, new Point(padX, Program.S(11)),
                 Theme.Gold, TextFormatFlags.NoPadding);
-        using (Font capB2 = Theme.F(7.5f, FontStyle.Bold))
-        {
-            Size dim = TextRenderer.MeasureText(g, "VOTE NOW  ›", capB2, Size.Empty,
+            Size dim = TextRenderer.MeasureText(g, "VOTE NOW  ›", capB, Size.Empty,
                 TextFormatFlags.NoPadding);
-            TextRenderer.DrawText(g, "VOTE NOW  ›", capB2,
+            TextRenderer.DrawText(g, "VOTE NOW  ›", capB,
                 new Point(right - dim.Width, Program.S(11)),
                 hover ? Theme.OnDark : Theme.Orange, TextFormatFlags.NoPadding);
         }
