@@ -14,10 +14,10 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
 
-// The account's login key lives in the current user's registry, encrypted with
-// DPAPI so only this Windows account can read it.
 sealed class KeyRejectedException : Exception { }
 
+// The account's login key lives in the current user's registry, encrypted with
+// DPAPI so only this Windows account can read it.
 static class Account
 {
     /// <summary>
